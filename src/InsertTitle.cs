@@ -82,7 +82,7 @@ namespace DorleNo
             var verbatimStrings = @"@(""[^""]*"")+";
 
             return Regex.Replace(inputtext, blockComments + "|" + lineComments + "|" + strings + "|" + verbatimStrings,
-                me => { if (me.Value.StartsWith("/*") || me.Value.StartsWith("//")) return me.Value.StartsWith("//") ? Environment.NewLine : "";  return me.Value; },
+                me => { if (me.Value.StartsWith("/*") || me.Value.StartsWith("//")) return me.Value.StartsWith("//") ? "\r\n" : "";  return me.Value; },
                 RegexOptions.Singleline);
         }
 

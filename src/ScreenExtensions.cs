@@ -47,4 +47,14 @@ public static class ScreenExtensions
 
 
 }
+
+/// <summary>
+/// The values of Windows' MONITOR_DPI_TYPE that GetDpiForMonitor takes.
+/// </summary>
+public enum DpiType
+{
+    Effective = 0,
+    Angular = 1,
+    Raw = 2,
+}
 }
