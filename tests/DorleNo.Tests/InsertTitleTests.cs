@@ -119,15 +119,29 @@ public class InsertTitleTests : IDisposable
         };
     }
 
-    /// <summary>The edit form: each value goes after the tag of its line; extra lines follow.</summary>
-    static Action<Form> Edit(string[] values, string extra = "", string button = "OK")
+    static Action<Form> Type(string text)
     {
         return form =>
         {
+            Find<TextBox>(form).Text = text;
+            Click(form, "OK");
+        };
+    }
+
+    /// <summary>
+    /// The edit form: adds counters (each start value is the next answer), puts each value after
+    /// the tag of its line, adds the extra lines and clicks OK.
+    /// </summary>
+    static Action<Form> Edit(string[] values, string extra = "", int counters = 0)
+    {
+        return form =>
+        {
+            for (int i = 0; i < counters; i++)
+                Click(form, "Add Numeric Counter");
             var box = Find<TextBox>(form);
             var lines = box.Text.Split(new[] { "\r\n" }, StringSplitOptions.None);
             box.Text = string.Join("\r\n", lines.Select((l, i) => i < values.Length ? l + values[i] : l)) + extra;
-            Click(form, button);
+            Click(form, "OK");
         };
     }
 
@@ -148,5 +162,74 @@ public class InsertTitleTests : IDisposable
         Assert.Equal(new[] { "BLOCK\tTitle", "LAYOUT\tModel", "LAYOUT\tSheet1", "INSERT\tTitle\t0,0,0",
             "ATTRIB\tSHEET\tA-1\t0,0,0", "ATTRIB\tPROJ\told\t0,0,0", "ATTRIB\tDATE\t\t0,0,0" }, Read("B.dwg"));
         Assert.Equal(Source, Read("source.dwg"));
+    }
+
+    [Fact]
+    public void CountersStepOncePerPaperLayoutAcrossFilesInNameOrder()
+    {
+        Dwg("source.dwg", Source);
+        Dwg("A10.dwg", "BLOCK\tTITLE", "LAYOUT\tModel", "LAYOUT\tL1", "INSERT\tTITLE\t0,0,0", "ATTRIB\tSHEET\t\t0,0,0", "LAYOUT\tL2");
+        Dwg("A2.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
+
+        Command(Folder(), Open("source.dwg"), Select("TITLE"), Edit(new[] { "", "", "", "{0}-{1}" }, counters: 2), Type("1"), Type("10"));
+
+        Assert.Equal("ATTRIB\tSHEET\t1-10\t0,0,0", Read("A10.dwg")[4]);
+        Assert.Equal("ATTRIB\tSHEET\t3-12\t110,55,0", Read("A2.dwg")[8]);
+    }
+
+    [Fact]
+    public void UndefinedCountersAreRefusedUntilTheyAreAdded()
+    {
+        Dwg("source.dwg", Source);
+        Dwg("A.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
+
+        Command(Folder(), Open("source.dwg"), Select("TITLE"), Edit(new[] { "", "", "", "{1}" }, counters: 1), Type("1"),
+            alert => alert.Close(),
+            form => { Click(form, "Add Numeric Counter"); Click(form, "OK"); }, Type("5"));
+
+        Assert.Equal("ATTRIB\tSHEET\t5\t110,55,0", Read("A.dwg")[8]);
+    }
+
+    [Fact]
+    public void InsertsTheChosenBlockOrEndsWhenTheSourceHasNone()
+    {
+        Dwg("empty.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
+        Dwg("source.dwg", Source.Take(5).Concat(new[] { "BLOCK\tFRAME", "ATTDEF\tNAME\tName\tN?\t1,1,0\t0", "LAYOUT\tL1", "INSERT\tFRAME\t5,5,0" }).ToArray());
+        Dwg("A.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
+
+        Assert.Contains("Block not found in selected drawing!", Command(Folder(), Open("empty.dwg")));
+        Assert.Equal(new[] { "LAYOUT\tModel", "LAYOUT\tL1" }, Read("A.dwg"));
+
+        List<string> offered = null;
+        Command(Folder(), Open("source.dwg"), form => { offered = Find<ListBox>(form).Items.Cast<string>().ToList(); Select("FRAME")(form); },
+            Edit(new[] { "Bob" }));
+
+        Assert.Equal(new[] { "TITLE", "FRAME" }, offered);
+        Assert.Equal(new[] { "BLOCK\tFRAME", "ATTDEF\tNAME\tName\tN?\t1,1,0\t0", "LAYOUT\tModel", "LAYOUT\tL1", "INSERT\tFRAME\t5,5,0",
+            "ATTRIB\tNAME\tBob\t6,6,0" }, Read("A.dwg"));
+    }
+
+    [Fact]
+    public void ClosingTheEditFormChangesNoDrawing()
+    {
+        Dwg("source.dwg", Source);
+        Dwg("A.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
+
+        Command(Folder(), Open("source.dwg"), Select("TITLE"), form => form.Close());
+
+        Assert.Equal(new[] { "LAYOUT\tModel", "LAYOUT\tL1" }, Read("A.dwg"));
+    }
+
+    [Fact]
+    public void SimpleDialogsFollowTheScreenDpi()
+    {
+        var input = "1";
+        var width = 0;
+        Answer(() => SimpleDlg.ShowInputBoxDialog("Counter", "Start", ref input), form => { width = form.ClientSize.Width; Type("7")(form); });
+        Answer(() => SimpleDlg.ShowInputBoxDialog("Counter", "Start", ref input), form => { Find<TextBox>(form).Text = "8"; Click(form, "Cancel"); });
+
+        // gx(400) at the tests' X server's 144 DPI.
+        Assert.Equal(576, width);
+        Assert.Equal("7", input);
     }
 }
