@@ -246,7 +246,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (var d in record.Entities.OfType<AttributeDefinition>())
                     copy.AppendEntity(new AttributeDefinition { Tag = d.Tag, Prompt = d.Prompt, TextString = d.TextString,
                         Position = d.Position, Constant = d.Constant });
-                table.Records.RemoveAll(r => string.Equals(r.Name, record.Name, StringComparison.OrdinalIgnoreCase));
+                table.Records.Remove(table.Find(record.Name));
                 table.Records.Add(copy);
                 mapping.Pairs[source] = new IdPair { Value = copy.Id };
             }
