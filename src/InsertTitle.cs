@@ -21,15 +21,17 @@ namespace DorleNo
     {
         public static string Show(List<string> items)
         {
-            var myForm = new EditTitleBlockForm(items);
-            var result = Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(null, myForm, false);
-            // Null when the form closes any way but OK, which ends the command.
-            if (result == DialogResult.OK)
+            using (var myForm = new EditTitleBlockForm(items))
             {
-                return myForm.GetText();
+                var result = Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(null, myForm, false);
+                // Null when the form closes any way but OK, which ends the command.
+                if (result == DialogResult.OK)
+                {
+                    return myForm.GetText();
+                }
+                else
+                    return null;
             }
-            else
-                return null;
         }
 
       
@@ -166,6 +168,14 @@ namespace DorleNo
         {
             var startCounter = "1";
             SimpleDlg.ShowInputBoxDialog("Counter Start Value", "Counter Start Value", ref startCounter);
+            // ParseAttributes reads the start with Int32.Parse, so a value that is no whole number
+            // is refused here, before it can end the command.
+            int start;
+            if (!Int32.TryParse(startCounter, out start))
+            {
+                Application.ShowAlertDialog("Counter start value must be a whole number!");
+                return;
+            }
             // Items are only appended, so this index equals the counter's list position and is the
             // n of {n} in values.
             listCounters.Items.Add(string.Format("{0}:{1}", countCounters++, startCounter));
@@ -217,13 +227,13 @@ namespace DorleNo
         }
 
         /// <summary>
-        /// Returns the highest placeholder index in s, or -1 when there is no '{'. Only the one
-        /// character after each '{' is read, so "Sheet {0} of {1}" gives 1.
+        /// Returns the highest placeholder index in s, or -1 when there is no '{' before its last
+        /// character. Only the one character after each '{' is read, so "Sheet {0} of {1}" gives 1.
         /// </summary>
         int GetMaxReqCounter(string s, int sidx)
         {
             var indexofnc = s.IndexOf('{', sidx);
-            if (indexofnc == -1)
+            if (indexofnc == -1 || indexofnc == s.Length - 1)
                 return -1;
             indexofnc++;
             // For a digit GetNumericValue returns a double such as 3.0 for '3'; adding 0.5 and
@@ -261,12 +271,11 @@ namespace DorleNo
 
             var ed = Application.DocumentManager.MdiActiveDocument.Editor;
             // AutoCAD keeps one instance of this class per document, so state from a previous run
-            // is cleared here.
+            // is cleared here; fBlockDef only once the folder dialog has started in its folder.
             countLayouts = 0;
             attributesDictionary.Clear();
 
             path = null;
-            fBlockDef = null;
             blockName = null;
             numericCounters = null;
 
@@ -295,6 +304,7 @@ namespace DorleNo
                 return;
 
             path = PathAddBackslash(path);
+            fBlockDef = null;
             #endregion 
 
  
@@ -662,8 +672,9 @@ namespace DorleNo
             for (int i = 0; i < textdefatts.Length; i++)
             {
                 // Trim first: the removed prompt comment leaves a leading space that would
-                // otherwise be taken as the tag/value separator.
-                textdefatts[i] = textdefatts[i].Trim();
+                // otherwise be taken as the tag/value separator. The space added back ends a tag
+                // whose value is blank, so its text is "".
+                textdefatts[i] = textdefatts[i].Trim() + " ";
                 int isp = textdefatts[i].IndexOf(' ');
                 string tag = Left(textdefatts[i], isp).Trim();
                 string text = textdefatts[i].Substring(isp + 1).Trim();
@@ -765,7 +776,8 @@ namespace DorleNo
             }
 
 
-            var selectedname = "";
+            // Stays null when the dialog is cancelled, which ends the command.
+            string selectedname = null;
             SimpleDlg.ShowSelectOptionDialog("Select Block", "Blocks In File:", blockNames, ref selectedname);
 
             return selectedname;

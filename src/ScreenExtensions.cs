@@ -33,8 +33,9 @@ public static class ScreenExtensions
             uint dpiX = 0, dpiY = 0;
             scrns[0].GetDpi(DpiType.Effective, out dpiX, out dpiY);
             
-            // With dpiX 144, sc is 1.44 and gx(100) returns 144; with no screens sc stays 1.0.
-            sc = dpiX / 100.0f;
+            // Sizes are given for Windows' standard 96 DPI: with dpiX 144, sc is 1.5 and gx(100)
+            // returns 150; with no screens sc stays 1.0.
+            sc = dpiX / 96.0f;
 
         }
     }

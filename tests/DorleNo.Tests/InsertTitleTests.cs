@@ -178,26 +178,28 @@ public class InsertTitleTests : IDisposable
     }
 
     [Fact]
-    public void UndefinedCountersAreRefusedUntilTheyAreAdded()
+    public void UndefinedCountersAndStartsThatAreNoNumberAreRefused()
     {
         Dwg("source.dwg", Source);
         Dwg("A.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
 
         Command(Folder(), Open("source.dwg"), Select("TITLE"), Edit(new[] { "", "", "", "{1}" }, counters: 1), Type("1"),
             alert => alert.Close(),
-            form => { Click(form, "Add Numeric Counter"); Click(form, "OK"); }, Type("5"));
+            form => { Click(form, "Add Numeric Counter"); Click(form, "Add Numeric Counter"); Click(form, "OK"); },
+            Type("five"), alert => alert.Close(), Type("5"));
 
         Assert.Equal("ATTRIB\tSHEET\t5\t110,55,0", Read("A.dwg")[8]);
     }
 
     [Fact]
-    public void InsertsTheChosenBlockOrEndsWhenTheSourceHasNone()
+    public void InsertsTheChosenBlockOrEndsWhenTheSourceHasNoneOrNoneIsChosen()
     {
         Dwg("empty.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
         Dwg("source.dwg", Source.Take(5).Concat(new[] { "BLOCK\tFRAME", "ATTDEF\tNAME\tName\tN?\t1,1,0\t0", "LAYOUT\tL1", "INSERT\tFRAME\t5,5,0" }).ToArray());
         Dwg("A.dwg", "LAYOUT\tModel", "LAYOUT\tL1");
 
         Assert.Contains("Block not found in selected drawing!", Command(Folder(), Open("empty.dwg")));
+        Command(Folder(), Open("source.dwg"), form => Click(form, "Cancel"));
         Assert.Equal(new[] { "LAYOUT\tModel", "LAYOUT\tL1" }, Read("A.dwg"));
 
         List<string> offered = null;
@@ -229,7 +231,7 @@ public class InsertTitleTests : IDisposable
         Answer(() => SimpleDlg.ShowInputBoxDialog("Counter", "Start", ref input), form => { Find<TextBox>(form).Text = "8"; Click(form, "Cancel"); });
 
         // gx(400) at the tests' X server's 144 DPI.
-        Assert.Equal(576, width);
+        Assert.Equal(600, width);
         Assert.Equal("7", input);
     }
 }
