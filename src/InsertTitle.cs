@@ -170,8 +170,7 @@ namespace DorleNo
             SimpleDlg.ShowInputBoxDialog("Counter Start Value", "Counter Start Value", ref startCounter);
             // ParseAttributes reads the start with Int32.Parse, so a value that is no whole number
             // is refused here, before it can end the command.
-            int start;
-            if (!Int32.TryParse(startCounter, out start))
+            if (!Int32.TryParse(startCounter, out _))
             {
                 Application.ShowAlertDialog("Counter start value must be a whole number!");
                 return;
@@ -271,7 +270,8 @@ namespace DorleNo
 
             var ed = Application.DocumentManager.MdiActiveDocument.Editor;
             // AutoCAD keeps one instance of this class per document, so state from a previous run
-            // is cleared here; fBlockDef only once the folder dialog has started in its folder.
+            // is cleared here. fBlockDef is kept so the folder dialog starts in the last source
+            // drawing's folder; SelectDwgFileWithBlocktDef sets it anew.
             countLayouts = 0;
             attributesDictionary.Clear();
 
@@ -304,7 +304,6 @@ namespace DorleNo
                 return;
 
             path = PathAddBackslash(path);
-            fBlockDef = null;
             #endregion 
 
  
