@@ -231,14 +231,14 @@ namespace DorleNo
         /// </summary>
         int GetMaxReqCounter(string s, int sidx)
         {
-            var indexofnc = s.IndexOf('{', sidx);
-            if (indexofnc == -1 || indexofnc == s.Length - 1)
+            var braceIndex = s.IndexOf('{', sidx);
+            if (braceIndex == -1 || braceIndex == s.Length - 1)
                 return -1;
-            indexofnc++;
+            braceIndex++;
             // For a digit GetNumericValue returns a double such as 3.0 for '3'; adding 0.5 and
             // truncating turns it into an int.
-            int n = (int)(char.GetNumericValue(s[indexofnc]) + 0.5);
-            return Math.Max(n, GetMaxReqCounter(s, indexofnc));
+            int n = (int)(char.GetNumericValue(s[braceIndex]) + 0.5);
+            return Math.Max(n, GetMaxReqCounter(s, braceIndex));
 
         }
 
@@ -271,7 +271,7 @@ namespace DorleNo
             var ed = Application.DocumentManager.MdiActiveDocument.Editor;
             // AutoCAD keeps one instance of this class per document, so state from a previous run
             // is cleared here. fBlockDef is kept so the folder dialog starts in the last source
-            // drawing's folder; SelectDwgFileWithBlocktDef sets it anew.
+            // drawing's folder; SelectDwgFileWithBlockDef sets it anew.
             countLayouts = 0;
             attributesDictionary.Clear();
 
@@ -307,7 +307,7 @@ namespace DorleNo
             #endregion 
 
  
-            fBlockDef = SelectDwgFileWithBlocktDef();
+            fBlockDef = SelectDwgFileWithBlockDef();
 
             if (fBlockDef == null)
                 return;
@@ -658,11 +658,11 @@ namespace DorleNo
             // one "index:start" line per counter. Splitting at the last '!' keeps the "!-" marker
             // and any other '!' in values on the attribute side, as long as no counter line holds
             // one.
-            var index2exc = textdefatt.LastIndexOf('!');
-            if (index2exc > 0)
+            var exclamationIndex = textdefatt.LastIndexOf('!');
+            if (exclamationIndex > 0)
             {
-                outputtext = Left(textdefatt, index2exc);
-                counters = textdefatt.Substring(index2exc + 1);
+                outputtext = Left(textdefatt, exclamationIndex);
+                counters = textdefatt.Substring(exclamationIndex + 1);
             }
 
             string[] lineterminator = new string[] { "\r\n" };
@@ -719,7 +719,7 @@ namespace DorleNo
             }
         }
 
-        string SelectDwgFileWithBlocktDef()
+        string SelectDwgFileWithBlockDef()
         {
             Autodesk.AutoCAD.Windows.OpenFileDialog pfo = new Autodesk.AutoCAD.Windows.OpenFileDialog("Select Dwg with Title Block to insert",
                path,
