@@ -510,7 +510,7 @@ namespace DorleNo
                                                 // "Sheet {0}" with counter 0 starting at 1 gives
                                                 // "Sheet 1" on the first paper layout and "Sheet 2"
                                                 // on the next.
-                                                acAttRef.TextString = string.Format(attributesDictionary[acAtt.Tag.ToUpper()], numericCounters);
+                                                acAttRef.TextString = string.Format(f, numericCounters);
 
                                             }
                                             catch (KeyNotFoundException)
@@ -886,9 +886,7 @@ namespace DorleNo
             {
                 for (int i = 0; i < numericCounters.Length; i++)
                 {
-                    int c = (int)numericCounters[i];
-                    c++;
-                    numericCounters[i] = c;
+                    numericCounters[i] = (int)numericCounters[i] + 1;
                 }
             }
 
@@ -901,7 +899,7 @@ namespace DorleNo
         IList<FileInfo> GetOrderedFiles(FileInfo[] files)
         {
             // Create a list of the file info objects:
-            List<FileInfo> fileList = new List<FileInfo>((IEnumerable<FileInfo>)files);
+            List<FileInfo> fileList = new List<FileInfo>(files);
 
             // Use a lambda expression to sort the list:
             fileList.Sort((FileInfo file1, FileInfo file2) => file1.Name.CompareTo(file2.Name));
